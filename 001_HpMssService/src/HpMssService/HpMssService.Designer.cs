@@ -1,0 +1,19 @@
+namespace HpMssService
+{
+	partial class HpMssService
+	{
+		/// <summary>
+		/// Required designer variable.
+		/// </summary>
+		private System.ComponentModel.IContainer components = null;
+
+		/// <summary>
+		/// Required method for Designer support - do not modify
+		/// the contents of this method with the code editor.
+		/// </summary>
+		private void InitializeComponent()
+		{
+			this.ServiceName = "HpMssService";
+		}
+	}
+}
