@@ -10,7 +10,6 @@ namespace LightsTester {
 	/// </summary>
 	public partial class MainWindow : Window {
         private enum SystemType { Undefined, HP, Acer }
-        public enum SystemFamily { Undefined, HPEX48x, AcerH340 }
         /// <summary>
         /// IsValidated is true only for hardware matched in the supported lists; the default
         /// instance is Undefined and not validated.

@@ -58,13 +58,6 @@ namespace HpMssService
             }
         }
 
-        public enum SystemFamily
-        {
-            Undefined,
-            HPEX48x,
-            AcerH340
-        }
-
         public enum HardwareDetectionMode
         {
             Auto,
@@ -265,7 +258,7 @@ namespace HpMssService
                 if (0 <= brightnessLevel && brightnessLevel <= 9)
                 {
                     LedControl.SetBrightness(brightnessLevel);
-                    Log.WriteFormat(Log.Level.Debug, "LED brightness set to {0}.", brightnessLevel);
+                    Log.WriteFormat(Log.Level.Verbose, "LED brightness set to {0}.", brightnessLevel);
                 }
                 else
                 {
@@ -352,7 +345,7 @@ namespace HpMssService
             if (diskPosition == -1) return;
             _diskByPosition[diskPosition] = disk;
             LedControl.State diskLedState = SetDiskLed(diskPosition, disk.CurrentStatus);
-            Log.WriteFormat(Log.Level.Debug, "Disk added in slot {0}: status = {1}, LED = {2}, disk = {3}", diskPosition + 1, disk.CurrentStatus, diskLedState, disk.FriendlyName);
+            Log.WriteFormat(Log.Level.Verbose, "Disk added in slot {0}: status = {1}, LED = {2}, disk = {3}", diskPosition + 1, disk.CurrentStatus, diskLedState, disk.FriendlyName);
         }
 
         // Unregisters from the disk's events.
@@ -365,7 +358,7 @@ namespace HpMssService
             // index and the log line still reports the old slot.
             LedControl.State diskLedState = SetDiskLed(diskPosition, DiskStatus.Missing);
             _diskByPosition[diskPosition] = null;
-            Log.WriteFormat(Log.Level.Debug, "Disk removed from slot {0}: status = {1}, LED = {2}, disk = {3}", diskPosition + 1, disk.CurrentStatus, diskLedState, disk.FriendlyName);
+            Log.WriteFormat(Log.Level.Verbose, "Disk removed from slot {0}: status = {1}, LED = {2}, disk = {3}", diskPosition + 1, disk.CurrentStatus, diskLedState, disk.FriendlyName);
         }
 
         // Handles redundancy change events.
@@ -387,7 +380,7 @@ namespace HpMssService
                     _diskByPosition[diskPosition] = disk;
                 }
                 LedControl.State diskLedState = SetDiskLed(diskPosition, disk.CurrentStatus);
-                Log.WriteFormat(Log.Level.Debug, "Disk status changed in slot {0}: status = {1}, LED = {2}, disk = {3}", diskPosition + 1, disk.CurrentStatus, diskLedState, disk.FriendlyName);
+                Log.WriteFormat(Log.Level.Verbose, "Disk status changed in slot {0}: status = {1}, LED = {2}, disk = {3}", diskPosition + 1, disk.CurrentStatus, diskLedState, disk.FriendlyName);
             }
         }
 
@@ -601,7 +594,7 @@ namespace HpMssService
                     }
                     else
                     {
-                        Log.WriteFormat(Log.Level.Debug, "Hardware detected: {0} {1} {2}. Using {3} driver family.", systemManufacturer, systemProductName, systemFamilyName, systemInfo.SystemFamily);
+                        Log.WriteFormat(Log.Level.Verbose, "Hardware detected: {0} {1} {2}. Using {3} driver family.", systemManufacturer, systemProductName, systemFamilyName, systemInfo.SystemFamily);
                     }
                 }
             }

@@ -53,7 +53,7 @@ namespace HpMssService
             base.OnCommitted(savedState);
 
             // Start the service if there is an HP MSS device.
-            SystemInfo systemInfo = HpMssService.GetSystemInfo(HardwareDetectionMode.Auto);
+            HpMssService.SystemInfo systemInfo = HpMssService.GetSystemInfo(HpMssService.HardwareDetectionMode.Auto);
             if (systemInfo.IsValidated)
             {
                 ServiceController controller = new ServiceController(serviceInstaller.ServiceName);

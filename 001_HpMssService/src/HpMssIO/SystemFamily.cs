@@ -1,0 +1,9 @@
+namespace HpMssIO
+{
+    public enum SystemFamily
+    {
+        Undefined,
+        HPEX48x,
+        AcerH340
+    }
+}
