@@ -32,7 +32,7 @@ namespace HpMss.Tests
         {
             Describe(Hp);
             // The driver's entry cannot be written where a file stands in the place of its key.
-            string driverKey = Path.Combine(Registry, "LocalMachine/system/currentcontrolset/services/hpmssdriver");
+            string driverKey = KeyDirectory(Services + "HpMssDriver");
             if (Directory.Exists(driverKey)) Directory.Delete(driverKey, true);
             Directory.CreateDirectory(Path.GetDirectoryName(driverKey));
             File.WriteAllText(driverKey, "");

@@ -15,13 +15,13 @@ using Xunit;
 namespace HpMss.Tests
 {
     // The machine under test: its description (machine.xml beside the stand-ins), its registry,
-    // the service's settings and the lights.
+    // the settings of an application domain and the programs of the build.
     internal static class Machine
     {
         internal static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         internal const string Hp = "<MS_SystemInformation SystemManufacturer='HP' SystemProductName='MediaSmart Server' SystemFamily='EX48X' />";
 
-        internal static readonly string Registry = Path.Combine(Bin, "test-registry");
+        private static readonly string Registry = Path.Combine(Bin, "test-registry");
 
         static Machine()
         {
@@ -48,7 +48,7 @@ namespace HpMss.Tests
         // folder; the test process leaves Mono's registry itself, which keeps what it read.
         internal static void Key(string key, params string[] values)
         {
-            string directory = Path.Combine(Registry, "LocalMachine", key.ToLowerInvariant().Replace('\\', '/'));
+            string directory = KeyDirectory(key);
             Directory.CreateDirectory(directory);
             XElement valuesElement = new XElement("values");
             for (int i = 0; i < values.Length; i += 2)
@@ -59,8 +59,14 @@ namespace HpMss.Tests
         // The values of a key of HKLM in Mono's registry folder, null when there is no such key.
         internal static XElement Values(string key)
         {
-            string values = Path.Combine(Registry, "LocalMachine", key.ToLowerInvariant().Replace('\\', '/'), "values.xml");
+            string values = Path.Combine(KeyDirectory(key), "values.xml");
             return File.Exists(values) ? XElement.Load(values) : null;
+        }
+
+        // The folder of a key of HKLM in Mono's registry folder.
+        internal static string KeyDirectory(string key)
+        {
+            return Path.Combine(Registry, "LocalMachine", key.ToLowerInvariant().Replace('\\', '/'));
         }
 
         internal static string Drive(uint signature, string pnpDeviceId)

@@ -45,13 +45,14 @@ namespace System.ServiceProcess
             while (running)
             {
                 string line = Console.ReadLine();
+                string request = line == null ? "stop" : line.Trim();
                 int command = ControlPowerEvent;
                 PowerBroadcastStatus status = 0;
-                if (line == null || line.Trim() == "stop") command = ControlStop;
-                else if (line.Trim() == "shutdown") command = ControlShutdown;
-                else if (!Enum.TryParse(line.Trim(), out status))
+                if (request == "stop") command = ControlStop;
+                else if (request == "shutdown") command = ControlShutdown;
+                else if (!Enum.TryParse(request, out status))
                 {
-                    Console.WriteLine("Unknown control request: {0}", line);
+                    Console.WriteLine("Unknown control request: {0}", request);
                     continue;
                 }
                 running = command == ControlPowerEvent;
