@@ -117,7 +117,12 @@ namespace HpMss.Tests
             Describe(string.Format("<MS_SystemInformation SystemManufacturer='{0}' SystemProductName='{1}' SystemFamily='{2}' />", manufacturer, product, family),
                 Disk(0x0A1B2C01, "0", "Healthy"));
             using (Service service = new Service(mode))
+            {
+                // Resuming starts monitoring again only where it had been started.
+                service.Send("Suspend");
+                service.Send("ResumeAutomatic");
                 Assert.Equal(started ? new byte[] { 1, 1 } : new byte[] { 5, 0 }, service.Lights(0, 1));
+            }
         }
 
         [Fact]

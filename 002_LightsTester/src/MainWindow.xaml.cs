@@ -117,45 +117,47 @@ namespace LightsTester {
         public static SystemInfo GetSystemInfo() {
             SystemInfo systemInfo = new SystemInfo();
             try {
-                ManagementObjectSearcher wmiInstance = new ManagementObjectSearcher("root\\WMI", "SELECT SystemManufacturer, SystemProductName, SystemFamily FROM MS_SystemInformation");
-                foreach (ManagementObject mo in wmiInstance.Get()) {
-                    string systemManufacturer = mo["SystemManufacturer"].ToString();
-                    string systemProductName = mo["SystemProductName"].ToString();
-                    string systemFamily = mo["SystemFamily"].ToString();
-                    // Some firmware reports this placeholder instead of a real family; blanking it
-                    // keeps it out of the family match and shows an empty field in the detection
-                    // message.
-                    if (systemFamily == "To Be Filled By O.E.M.") {
-                        systemFamily = "";
-                    }
-                    if (systemManufacturer == "HP") {
-                        // The first clause is an && joined by || with the other two, so the
-                        // case-insensitive EX48X/EX49X check applies only to "MediaSmart Server";
-                        // the other two products need an exact family string.
-                        if (systemProductName == "MediaSmart Server" && ((systemFamily.ToUpper() == "EX48X") || (systemFamily.ToUpper() == "EX49X")) ||
-                            (systemProductName == "Data Vault" && systemFamily == "X3xx") ||
-                            (systemProductName == "StorageWorks Data Vault" && systemFamily == "X510")) {
-                            systemInfo = new SystemInfo(SystemFamily.HPEX48x, true);
+                using (ManagementObjectSearcher wmiInstance = new ManagementObjectSearcher("root\\WMI", "SELECT SystemManufacturer, SystemProductName, SystemFamily FROM MS_SystemInformation"))
+                using (ManagementObjectCollection wmiResults = wmiInstance.Get()) {
+                    foreach (ManagementObject mo in wmiResults) {
+                        string systemManufacturer = mo["SystemManufacturer"].ToString();
+                        string systemProductName = mo["SystemProductName"].ToString();
+                        string systemFamily = mo["SystemFamily"].ToString();
+                        // Some firmware reports this placeholder instead of a real family; blanking it
+                        // keeps it out of the family match and shows an empty field in the detection
+                        // message.
+                        if (systemFamily == "To Be Filled By O.E.M.") {
+                            systemFamily = "";
                         }
-                    } else if (systemManufacturer == "Acer") {
-                        if (systemProductName == "Aspire easyStore H340") {
-                            systemInfo = new SystemInfo(SystemFamily.AcerH340, true);
+                        if (systemManufacturer == "HP") {
+                            // The first clause is an && joined by || with the other two, so the
+                            // case-insensitive EX48X/EX49X check applies only to "MediaSmart Server";
+                            // the other two products need an exact family string.
+                            if (systemProductName == "MediaSmart Server" && ((systemFamily.ToUpper() == "EX48X") || (systemFamily.ToUpper() == "EX49X")) ||
+                                (systemProductName == "Data Vault" && systemFamily == "X3xx") ||
+                                (systemProductName == "StorageWorks Data Vault" && systemFamily == "X510")) {
+                                systemInfo = new SystemInfo(SystemFamily.HPEX48x, true);
+                            }
+                        } else if (systemManufacturer == "Acer") {
+                            if (systemProductName == "Aspire easyStore H340") {
+                                systemInfo = new SystemInfo(SystemFamily.AcerH340, true);
+                            }
                         }
-                    }
-                    else if (systemManufacturer == "LENOVO" && systemProductName == "YangTianW130S") {
-                            // This product maps to the AcerH340 family but is marked not
-                            // validated; the load handler reads only SystemFamily, so the driver
-                            // still starts without the forcing warning.
-                            systemInfo = new SystemInfo(SystemFamily.AcerH340, false);
-                     }
-                    // Runs once per WMI result, so several rows would each show a message and the
-                    // last matching row decides the returned family.
-                    if (systemInfo.SystemFamily != SystemFamily.Undefined) {
-                        MessageBox.Show(string.Format("Hardware detected: {0} {1} {2}. Using {3} driver family.", systemManufacturer, systemProductName, systemFamily, systemInfo.SystemFamily),
-                            "Hardware detection");
-                    } else {
-                        MessageBox.Show(string.Format("This hardware is not supported: {0} {1} {2}. Please manually select driver family.", systemManufacturer, systemProductName, systemFamily),
-                            "Hardware detection");
+                        else if (systemManufacturer == "LENOVO" && systemProductName == "YangTianW130S") {
+                                // This product maps to the AcerH340 family but is marked not
+                                // validated; the load handler reads only SystemFamily, so the driver
+                                // still starts without the forcing warning.
+                                systemInfo = new SystemInfo(SystemFamily.AcerH340, false);
+                         }
+                        // Runs once per WMI result, so several rows would each show a message and the
+                        // last matching row decides the returned family.
+                        if (systemInfo.SystemFamily != SystemFamily.Undefined) {
+                            MessageBox.Show(string.Format("Hardware detected: {0} {1} {2}. Using {3} driver family.", systemManufacturer, systemProductName, systemFamily, systemInfo.SystemFamily),
+                                "Hardware detection");
+                        } else {
+                            MessageBox.Show(string.Format("This hardware is not supported: {0} {1} {2}. Please manually select driver family.", systemManufacturer, systemProductName, systemFamily),
+                                "Hardware detection");
+                        }
                     }
                 }
             } catch {

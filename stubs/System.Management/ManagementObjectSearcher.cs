@@ -9,7 +9,7 @@ using System.Xml.Linq;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private static readonly Regex QueryPattern = new Regex(
             @"^\s*SELECT\s+(?<properties>.+?)\s+FROM\s+(?<class>\w+)(\s+WHERE\s+(?<property>\w+)\s*=\s*'?(?<value>[^']*?)'?)?\s*$",
@@ -23,13 +23,13 @@ namespace System.Management
             _query = queryString;
         }
 
-        public IEnumerable<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
             Match query = QueryPattern.Match(_query);
             if (!query.Success) throw new InvalidOperationException("Invalid query");
             string[] properties = query.Groups["properties"].Value.Split(',').Select(p => p.Trim()).ToArray();
             string machine = Path.Combine(Path.GetDirectoryName(typeof(ManagementObjectSearcher).Assembly.Location), "machine.xml");
-            List<ManagementObject> result = new List<ManagementObject>();
+            ManagementObjectCollection result = new ManagementObjectCollection();
             foreach (XElement instance in XDocument.Load(machine).Root.Elements(query.Groups["class"].Value))
             {
                 if (query.Groups["property"].Success && (string)instance.Attribute(query.Groups["property"].Value) != query.Groups["value"].Value)
@@ -45,9 +45,16 @@ namespace System.Management
             }
             return result;
         }
+
+        public void Dispose() { }
     }
 
-    public class ManagementObject
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public void Dispose() { }
+    }
+
+    public class ManagementObject : IDisposable
     {
         internal readonly Dictionary<string, object> Properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
@@ -55,5 +62,7 @@ namespace System.Management
         {
             get { return Properties[propertyName]; }
         }
+
+        public void Dispose() { }
     }
 }

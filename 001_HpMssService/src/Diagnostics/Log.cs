@@ -172,9 +172,10 @@ namespace Diagnostics {
             }
 
             /// <summary>
-            /// These statics are shared by every message and are not locked. They make timestamps
-            /// sortable within one hundredth of a second.
+            /// These statics are shared by every message and are locked while in use. They make
+            /// timestamps sortable within one hundredth of a second.
             /// </summary>
+            private static object _lastWriteTimeSync = new object();
             private static string _lastWriteTime = "";
             private static int _lastWriteTimeCounter = 0;
             private static XmlSerializerNamespaces _noNamespace;
@@ -215,16 +216,18 @@ namespace Diagnostics {
             public string ToString(bool asXml) {
                 string result;
 
-                Time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.ff");
-                if (_lastWriteTime == Time)
-                    _lastWriteTimeCounter++;
-                else {
-                    _lastWriteTime = Time;
-                    _lastWriteTimeCounter = 0;
+                lock (_lastWriteTimeSync) {
+                    Time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.ff");
+                    if (_lastWriteTime == Time)
+                        _lastWriteTimeCounter++;
+                    else {
+                        _lastWriteTime = Time;
+                        _lastWriteTimeCounter = 0;
+                    }
+                    // Appends a two-digit sequence number. For example, a third message at 12:00:00.45
+                    // gets Time "12:00:00.4502". Above 99 the field grows to three digits.
+                    Time = string.Format("{0}{1:D2}", Time, _lastWriteTimeCounter);
                 }
-                // Appends a two-digit sequence number. For example, a third message at 12:00:00.45
-                // gets Time "12:00:00.4502". Above 99 the field grows to three digits.
-                Time = string.Format("{0}{1:D2}", Time, _lastWriteTimeCounter);
 
                 if (asXml) {
                     using (StringWriter stringWriter = new StringWriter()) {

@@ -159,8 +159,9 @@ namespace HpMssService
                         Log.Write("System is resuming from critical suspend state.", Log.Level.Info);
                         // Shutdown monitoring.
                         StopMonitoring();
-                        // Start monitoring.
-                        StartMonitoring();
+                        // Start monitoring, on supported hardware only, as OnStart does.
+                        if (_systemInfo.SystemFamily != SystemFamily.Undefined)
+                            StartMonitoring();
                         _serviceSuspended = false;
                         break;
 
@@ -182,8 +183,9 @@ namespace HpMssService
                         Log.Write("System is being suspended.", Log.Level.Info);
                         // Shutdown monitoring.
                         StopMonitoring();
-                        // Indicate suspension in process.
-                        _serviceSuspended = true;
+                        // Indicate suspension in process, on supported hardware only, so that
+                        // resume does not start monitoring that OnStart did not start.
+                        _serviceSuspended = _systemInfo.SystemFamily != SystemFamily.Undefined;
                         break;
                 }
             }
@@ -453,13 +455,17 @@ namespace HpMssService
             string devicePnpDeviceId = null;
             // WMI matches disks by their 32-bit MBR signature, which is why the GUID is reduced to
             // its first four bytes. Every matching drive is tried until one has an internal slot.
-            ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher(String.Format("SELECT PNPDeviceID FROM Win32_DiskDrive WHERE Signature = {0}", diskSignature));
-            foreach (ManagementObject managementObject in managementObjectSearcher.Get())
+            using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher(String.Format("SELECT PNPDeviceID FROM Win32_DiskDrive WHERE Signature = {0}", diskSignature)))
+            using (ManagementObjectCollection managementObjects = managementObjectSearcher.Get())
             {
-                devicePnpDeviceId = managementObject["PNPDeviceID"].ToString();
-                int diskPosition;
-                if ((diskPosition = GetDiskLocation(devicePnpDeviceId)) > -1)
-                    return diskPosition;
+                foreach (ManagementObject managementObject in managementObjects)
+                {
+                    devicePnpDeviceId = managementObject["PNPDeviceID"].ToString();
+                    managementObject.Dispose();
+                    int diskPosition;
+                    if ((diskPosition = GetDiskLocation(devicePnpDeviceId)) > -1)
+                        return diskPosition;
+                }
             }
 
             Log.WriteFormat(Log.Level.Info, "Disk position not found for device: {0}", devicePnpDeviceId);
@@ -530,7 +536,10 @@ namespace HpMssService
             string systemManufacturer;
             string systemProductName;
             string systemFamilyName;
-            SystemInfo systemInfo = new SystemInfo();
+            // A forced mode applies even when WMI returns no rows or fails.
+            SystemInfo systemInfo = new SystemInfo(
+                hardwareDetectionMode == HardwareDetectionMode.ForceHPEX48x ? SystemFamily.HPEX48x :
+                hardwareDetectionMode == HardwareDetectionMode.ForceAcerH340 ? SystemFamily.AcerH340 : SystemFamily.Undefined, false);
 
             try
             {
