@@ -199,13 +199,11 @@ namespace Diagnostics {
 
                 if (exception != null) {
                     Exceptions = new List<ExceptionDetail>();
-                    int i = 0;
                     // Walks the InnerException chain outermost first, one ExceptionDetail per
                     // level.
                     while (exception != null) {
                         Exceptions.Add(new ExceptionDetail(exception));
                         exception = exception.InnerException;
-                        i++;
                     }
                 }
             }
